@@ -1,0 +1,19 @@
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using Photon.Pun.UtilityScripts;
+using Photon.Realtime;
+using UnityEngine;
+using Random = UnityEngine.Random;
+
+namespace PingIt;
+
+/// <summary>
+/// The order of these keys may matter if they are stored as numbers.
+/// </summary>
+public enum PingKey {
+    MiddleMouse, Mouse4, Mouse5, LeftAlt, E, Q, R, F, V
+}
+
+internal enum PingTarget {
+    None, Valuable, Item, Cart, Enemy, Location, Cosmetic
+}
