@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Photon.Pun;
-using Photon.Pun.UtilityScripts;
 using Photon.Realtime;
 using UnityEngine;
 using Random = UnityEngine.Random;

@@ -16,18 +16,12 @@ using Photon.Pun;
 using Photon.Realtime;
 using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.UI;
 using NetEvents = REPOLib.Modules.NetworkingEvents;
 using Random = UnityEngine.Random;
 
 #nullable disable
 namespace PingIt;
 
-public enum PingTarget { None, Valuable, Item, Cart, Enemy, Location, Cosmetic }
-public enum PingKey
-{
-    MiddleMouse, Mouse4, Mouse5, LeftAlt, E, Q, R, F, V
-}
 
 [BepInPlugin("zalretix.pingit", "Ping It!", "1.3.0")]
 [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
@@ -299,8 +293,8 @@ public class PingIt : BaseUnityPlugin
                 if (Time.frameCount != cachedFrame) { cachedStr = locText() ?? ""; cachedFrame = Time.frameCount; }
                 return cachedStr;
             };
-            var main = PingLabel.Spawn(physGrab, "", duration, offset: 180f, isMain: true);
-            var sub  = PingLabel.Spawn(physGrab, "", duration, offset: 180f, isMain: false);
+            var main = PingLabel.Spawn(physGrab, "", duration, lookAngle: 180f, above: true);
+            var sub  = PingLabel.Spawn(physGrab, "", duration, lookAngle: 180f, above: false);
             // The main label takes the first line plus the sender tag, and the sub label takes the
             // rest. "Door\nExtraction\n3 items\n12m" splits into "Door" and "Extraction\n3
             // items\n12m".
@@ -328,8 +322,8 @@ public class PingIt : BaseUnityPlugin
             // When there is no text on the first frame, no labels are spawned for this ping.
             if (initial.Item1.Length == 0) return;
             float offset = type == PingTarget.Valuable ? 5f : 10f;
-            var main2 = PingLabel.Spawn(physGrab, "", duration, offset: offset, isMain: true,  color: initial.Item2);
-            var sub2  = PingLabel.Spawn(physGrab, "", duration, offset: offset, isMain: false, color: initial.Item2);
+            var main2 = PingLabel.Spawn(physGrab, "", duration, lookAngle: offset, above: true,  color: initial.Item2);
+            var sub2  = PingLabel.Spawn(physGrab, "", duration, lookAngle: offset, above: false, color: initial.Item2);
             main2._live = () => {
                 var(t,c)=get();var s=t;
                 int nl = s.IndexOf('\n');

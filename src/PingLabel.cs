@@ -25,6 +25,7 @@ internal class PingLabel : MonoBehaviour {
     private float _lookAngle;
     private bool _aboveBracket;
     internal Func<string> _dynamicText;
+    internal Func<(string, Color?)> _live;
 
     /// <summary>
     /// Replaces any label on the same target and line, then starts invisible and blank; Update
@@ -200,6 +201,13 @@ internal class PingLabel : MonoBehaviour {
         if (_dynamicText != null) {
             // Dynamic text is re-evaluated every frame while typing and has no typing effect.
             _text.text = typing ? _dynamicText() : "";
+        } else if (_live != null) {
+            // Live text and colour follow the target the same way; a colour replaces the base one.
+            (string liveText, Color? liveColor) = typing ? _live() : ("", null);
+            _text.text = liveText;
+            if (liveColor.HasValue) {
+                _baseColor = liveColor.Value;
+            }
         } else if (typing) {
             // About 50 characters per second, so a 25-character label is complete after 0.5
             // seconds.
