@@ -14,7 +14,7 @@ namespace PingIt;
 internal static class UpgradeCap {
     private static readonly (string id, Func<bool> enabled)[] _ours = {
         ("PingAnywhere", () => PingIt.cfgPingAnywhereUpgrade.Value),
-        ("PingInfoUpgrade", () => PingIt.cfgPingInfoUpgrade.Value)
+        ("PingInfo", () => PingIt.cfgPingInfoUpgrade.Value)
     };
 
     [HarmonyPrefix]
