@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Photon.Pun;
 using REPOLib.Modules;
 using Xunit;
@@ -27,5 +29,34 @@ public class LoadTests
         Assert.True(NetworkedEvent.ByName.ContainsKey("PingIt_TriggerPing"));
         Assert.Equal(new[] { "PlayerDeathHead.OnDestroy", "PlayerDeathHead.Start", "ShopManager.GetAllItemsFromStatsManager", "StatsManager.Start" },
             HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).Order());
+        }
+
+    [Fact]
+    public void MissingBundleIsLoggedAndMissingCartAndCosmeticPrefabsFallBack()
+    {
+        World.New();
+        var plugin = UnityEngine.Object.FindObjectOfType<PingIt.PingIt>();
+        var load = typeof(PingIt.PingIt).GetMethod("LoadBundle", BindingFlags.Instance | BindingFlags.NonPublic);
+        string bundle = Path.Combine(Path.GetDirectoryName(plugin.Info.Location), "pingbundle");
+        string original = File.ReadAllText(bundle);
+        var console = Console.Out;
+        var log = new StringWriter();
+        try
+        {
+            File.Delete(bundle);
+            Console.SetOut(log);
+            load.Invoke(plugin, null);
+            Assert.Contains("[Error: Ping It!] bundle missing at " + bundle, log.ToString());
+            File.WriteAllLines(bundle, original.Split('\n').Where(l => !l.StartsWith("CartPing") && !l.StartsWith("CosmeticPing")));
+            load.Invoke(plugin, null);
+            Assert.Same(prefabs[global::PingIt.PingTarget.Item], prefabs[global::PingIt.PingTarget.Cart]);
+            Assert.Same(prefabs[global::PingIt.PingTarget.Valuable], prefabs[global::PingIt.PingTarget.Cosmetic]);
+        }
+        finally
+        {
+            Console.SetOut(console);
+            File.WriteAllText(bundle, original);
+            load.Invoke(plugin, null);
+        }
     }
 }
