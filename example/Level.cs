@@ -75,6 +75,9 @@ public class Level
         Hunter = hunter.AddComponent<EnemyParent>();
         Hunter.enemyName = "Hunter";
         hunter.AddComponent<PhotonView>().ViewID = 1001;
+        var volume = hunter.AddComponent<RoomVolumeCheck>();
+        volume.currentSize = new Vector3(1f, 2f, 1f);
+        volume.CheckPosition = new Vector3(0f, 1f, 0f);
         Hunter.Enemy = hunter.AddComponent<Enemy>();
         Hunter.Enemy.Health = hunter.AddComponent<EnemyHealth>();
         Hunter.Enemy.Health.healthCurrent = 80;
