@@ -1538,6 +1538,7 @@ public class PingIt : BaseUnityPlugin
         TryPushUpgradeRoomProps();
         if (!ConsumePingPress()) return;
         DebugLog("ping consumed by PingIt.Update");
+        if (_localPlayer == null) { foreach (var pa in UnityEngine.Object.FindObjectsOfType<PlayerAvatar>()) if (pa.isLocal) { _localPlayer = pa; break; } }
         if (_localPlayer != null && _localPlayer.isDisabled)
         {
             var spec = SpectateCamera.instance;
@@ -1556,7 +1557,6 @@ public class PingIt : BaseUnityPlugin
         var cam = Camera.main ?? UnityEngine.Object.FindObjectOfType<Camera>();
         if (cam == null) { DebugLog("no camera, bailing"); return; }
 
-        if (_localPlayer == null) { foreach (var pa in UnityEngine.Object.FindObjectsOfType<PlayerAvatar>()) if (pa.isLocal) { _localPlayer = pa; break; } }
         var look = Aim(cam, cfgRange.Value);
         var enemyParent = look.Type == PingTarget.Enemy ? look.PhysGrab?.GetComponentInParent<EnemyParent>() : null;
         string enemyName = enemyParent?.enemyName;
