@@ -112,10 +112,11 @@ public class Session
         foreach (var t in UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>())
             if (t.name == "PingIt_ValueLabel" && t.text.Length > 0)
                 sb.AppendLine($"label \"{t.text.Replace("\n", "\\n")}\" {t.color}");
-        foreach (var m in UnityEngine.Object.FindObjectsOfType<MapCustomEntity>())
+        foreach (var mc in UnityEngine.Object.FindObjectsOfType<MapCustom>())
         {
-            var sr = m.GetComponentInChildren<SpriteRenderer>();
-            sb.AppendLine($"map {(sr.sprite != null && sr.sprite.name == "Map Icon Head" ? "dot" : "arrow")} at {m.transform.position} {sr.color}");
+            if (mc.mapCustomEntity == null) continue;
+            var sr = mc.mapCustomEntity.GetComponentInChildren<SpriteRenderer>();
+            sb.AppendLine($"map {(sr.sprite == mc.sprite ? "dot" : "arrow")} at {mc.mapCustomEntity.transform.position} {sr.color}");
         }
         return sb.ToString();
     }
