@@ -1536,9 +1536,9 @@ public class PingIt : BaseUnityPlugin
         // when nobody pings.
         EnsurePhotonFlag();
         TryPushUpgradeRoomProps();
+        if (_localPlayer == null) { foreach (var pa in UnityEngine.Object.FindObjectsOfType<PlayerAvatar>()) if (pa.isLocal) { _localPlayer = pa; break; } }
         if (!ConsumePingPress()) return;
         DebugLog("ping consumed by PingIt.Update");
-        if (_localPlayer == null) { foreach (var pa in UnityEngine.Object.FindObjectsOfType<PlayerAvatar>()) if (pa.isLocal) { _localPlayer = pa; break; } }
         if (_localPlayer != null && _localPlayer.isDisabled)
         {
             var spec = SpectateCamera.instance;
