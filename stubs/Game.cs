@@ -52,7 +52,7 @@ public class PlayerDeathHead : MonoBehaviour
 
 public class ValuableObject : MonoBehaviour
 {
-    public enum VolumeType { Tiny, Small, Medium, Big, Wide, Tall, VeryTall }
+    public enum VolumeType { Small, Medium, Big }
     public PhysGrabObject physGrabObject;
     public VolumeType volumeType;
     public bool dollarValueSet;
@@ -72,7 +72,7 @@ public class Sound { }
 /// <summary>The game's highlight: counts waitTimer down and removes itself at zero.</summary>
 public class ValuableDiscoverGraphic : MonoBehaviour
 {
-    public enum State { Discover, Reminder, Bad }
+    public enum State { Discover }
     public Sound sound;
     public PhysGrabObject target;
     public float waitTime = 3f;
@@ -117,7 +117,7 @@ public class ItemManager : MonoBehaviour
 
 public class ItemVehicle : MonoBehaviour
 {
-    public enum State { Idle, Driving, Tumbled }
+    public enum State { Idle, Tumbled }
     public class Seat
     {
         public PlayerAvatar seatedPlayer;

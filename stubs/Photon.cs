@@ -56,12 +56,11 @@ namespace Photon.Realtime
 
         public Player GetPlayer(int id, bool findMaster = false)
         {
-            if (findMaster && id <= 0) id = MasterClientId;
             return Players.TryGetValue(id, out var p) ? p : null;
         }
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions
     {

@@ -502,7 +502,7 @@ namespace UnityEngine
 
     public static class Random { }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {
@@ -654,7 +654,7 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Bilinear }
 
     public class Texture2D : Object
     {
