@@ -285,7 +285,7 @@ public class MapCustomEntity : MonoBehaviour
 {
     internal MapCustom mapCustom;
 
-    private void Update()
+    internal void Update()
     {
         if (mapCustom == null || Map.Instance == null) return;
         transform.position = mapCustom.transform.position * Map.Instance.Scale + Map.Instance.OverLayerParent.position;
@@ -309,7 +309,7 @@ public class MapCustom : MonoBehaviour
         sr.color = color;
         mapCustomEntity = go.AddComponent<MapCustomEntity>();
         mapCustomEntity.mapCustom = this;
-        go.transform.position = transform.position * Map.Instance.Scale + Map.Instance.OverLayerParent.position;
+        mapCustomEntity.Update(); // placed on the map at once, not from the next frame
     }
 
     private void OnDestroy()
