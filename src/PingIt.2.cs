@@ -98,7 +98,7 @@ namespace PingIt
 			prefabs.TryGetValue(type, out var prefab);
 			// Any type without a loaded prefab uses the valuable prefab; if that is null too, the
 			// vanilla discover path below runs.
-			prefab ??= prefabs[PingTarget.Valuable];
+			if (prefab == null) prefabs.TryGetValue(PingTarget.Valuable, out prefab);
 
 			// scoot special: swap the item prefab for the scoot prefab
 			if (type == PingTarget.Item && physGrab.GetComponent<ItemVehicle>() != null)
@@ -373,9 +373,9 @@ namespace PingIt
 
 		private static ExtractionPoint FindNearestExtractionPoint(Vector3 pos)
 		{
-			// The cache is rebuilt when its first entry has been destroyed, as after a level
-			// change. Only index 0 is checked, so other stale entries are skipped in the loop.
-			if (_epCache == null || (_epCache.Length > 0 && _epCache[0] == null))
+			// The cache is rebuilt when it is empty or its first entry has been destroyed, as after a
+			// level change. Only index 0 is checked, so other stale entries are skipped in the loop.
+			if (_epCache == null || _epCache.Length == 0 || _epCache[0] == null)
 				_epCache = UnityEngine.Object.FindObjectsOfType<ExtractionPoint>();
 			ExtractionPoint ret = null!;
 			// Only extraction points within 5 m (25 in squared distance) count; beyond that the
@@ -1652,9 +1652,9 @@ namespace PingIt
 		}
 
 		private static CosmeticWorldObject[]? _cosmeticCache;
-		private static CosmeticWorldObject? FindClosestCosmetic(Vector3 pos, float maxSqDist)
+		private static CosmeticWorldObject? FindClosestCosmetic(Vector3 pos, float maxSqDist, bool refill = false)
 		{
-			if (_cosmeticCache == null || (_cosmeticCache.Length > 0 && _cosmeticCache[0] == null))
+			if (refill || _cosmeticCache == null || _cosmeticCache.Length == 0 || _cosmeticCache[0] == null)
 				_cosmeticCache = UnityEngine.Object.FindObjectsOfType<CosmeticWorldObject>();
 			CosmeticWorldObject? closest = null;
 			float closestSq = maxSqDist;
@@ -1664,7 +1664,7 @@ namespace PingIt
 				float sq = (co.transform.position - pos).sqrMagnitude;
 				if (sq < closestSq) { closestSq = sq; closest = co; }
 			}
-			return closest;
+			return closest == null && !refill ? FindClosestCosmetic(pos, maxSqDist, true) : closest;
 		}
 
 		// nearest EnemyParent within maxSqDist

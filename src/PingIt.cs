@@ -204,7 +204,7 @@ public class PingIt : BaseUnityPlugin
         // "is null" catches a true null reference. A missing type falls back to the valuable
         // prefab.
         if (!prefabs.TryGetValue(type, out GameObject prefab) || prefab is null)
-            prefab = prefabs[PingTarget.Valuable];
+            prefabs.TryGetValue(PingTarget.Valuable, out prefab);
         // wheeler carts get the scoot prefab, everything else keeps plain ItemPing
         if (type == PingTarget.Item && physGrab.GetComponent<ItemVehicle>() != null)
             prefab = scootPingPrefab ?? prefab;
@@ -575,9 +575,9 @@ public class PingIt : BaseUnityPlugin
 
     static ExtractionPoint FindNearestExtractionPoint(Vector3 pos)
     {
-        // The cache is refilled when it was never filled or its first entry has been destroyed, as
-        // after a level change.
-        if (_epCache == null || (_epCache.Length > 0 && _epCache[0] == null))
+        // The cache is refilled when it was never filled, is empty or its first entry has been
+        // destroyed, as after a level change.
+        if (_epCache == null || _epCache.Length == 0 || _epCache[0] == null)
             _epCache = UnityEngine.Object.FindObjectsOfType<ExtractionPoint>();
         ExtractionPoint best = null;
         float bestSq = 5f * 5f; // just what I could find on what the radius is of extraction points.
@@ -1368,10 +1368,11 @@ public class PingIt : BaseUnityPlugin
         return best;
     }
 
-    static CosmeticWorldObject FindClosestCosmetic(Vector3 pos, float maxSqDist)
+    static CosmeticWorldObject FindClosestCosmetic(Vector3 pos, float maxSqDist, bool refill = false)
     {
-        // The cache is refilled when it was never filled or its first entry has been destroyed.
-        if (_cosmeticCache == null || (_cosmeticCache.Length > 0 && _cosmeticCache[0] == null))
+        // The cache is refilled when it was never filled, is empty or its first entry has been
+        // destroyed, and once more when nothing in it matches, as cosmetics may spawn later.
+        if (refill || _cosmeticCache == null || _cosmeticCache.Length == 0 || _cosmeticCache[0] == null)
             _cosmeticCache = UnityEngine.Object.FindObjectsOfType<CosmeticWorldObject>();
         CosmeticWorldObject best = null;
         float bestSq = maxSqDist;
@@ -1381,7 +1382,7 @@ public class PingIt : BaseUnityPlugin
             float sq = (cam.transform.position - pos).sqrMagnitude;
             if (sq < bestSq) { bestSq = sq; best = cam; }
         }
-        return best;
+        return best == null && !refill ? FindClosestCosmetic(pos, maxSqDist, true) : best;
     }
 
     // refilled whenever the level changes and the cached objects are gone

@@ -34,7 +34,7 @@ public class LoadTests
     [Fact]
     public void MissingBundleIsLoggedAndMissingCartAndCosmeticPrefabsFallBack()
     {
-        World.New();
+        var s = World.New();
         var plugin = UnityEngine.Object.FindObjectOfType<PingIt.PingIt>();
         var load = typeof(PingIt.PingIt).GetMethod("LoadBundle", BindingFlags.Instance | BindingFlags.NonPublic);
         string bundle = Path.Combine(Path.GetDirectoryName(plugin.Info.Location), "pingbundle");
@@ -47,6 +47,10 @@ public class LoadTests
             Console.SetOut(log);
             load.Invoke(plugin, null);
             Assert.Contains("[Error: Ping It!] bundle missing at " + bundle, log.ToString());
+            // as after a first load with no bundle: the game's own discover graphic is used
+            prefabs.Clear();
+            s.Run("look 0 0.5 6");
+            Assert.Contains("highlight on Clock: Valuable Discover Graphic(Clone), 15.0s left", s.Run("ping"));
             File.WriteAllLines(bundle, original.Split('\n').Where(l => !l.StartsWith("CartPing") && !l.StartsWith("CosmeticPing")));
             load.Invoke(plugin, null);
             Assert.Same(prefabs[global::PingIt.PingTarget.Item], prefabs[global::PingIt.PingTarget.Cart]);

@@ -89,7 +89,11 @@ public class LocationTests
     [Fact]
     public void ExtractionLabelWithinFiveMetres()
     {
+        // a first location ping in a level with no extraction point does not hide later ones
         var s = Fresh("buy PingAnywhere", "buy PingInfo");
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<ExtractionPoint>().gameObject);
+        Assert.DoesNotContain("Extraction", Ping(s, "-8 0 0.6"));
+        s = Fresh("buy PingAnywhere", "buy PingInfo");
         string r = Ping(s, "-8 0 0.6");
         Assert.Contains("label \"Extraction\\n<size", r);
         Assert.Contains("label \"1 item\\n8.2m\"", r);

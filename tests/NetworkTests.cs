@@ -67,6 +67,19 @@ public class NetworkTests
     }
 
     [Fact]
+    public void TeammateCosmeticPingFindsBoxesThatAppearAfterTheFirstLookup()
+    {
+        var s = World.New();
+        UnityEngine.Object.Destroy(s.Level.Cosmetic.gameObject);
+        s.Run("wait 0.05");
+        Assert.DoesNotContain("highlight", s.Run("recv 2 -3 0.25 3 4"));
+        s = World.New();
+        Assert.Contains("highlight on Cosmetic Box: CosmeticPing", s.Run("recv 2 -3 0.25 3 4"));
+        UnityEngine.Object.Instantiate(s.Level.Cosmetic.gameObject, null).transform.position = new Vector3(-3f, 0.25f, -3f);
+        Assert.Contains("highlight on Cosmetic Box(Clone): CosmeticPing", s.Run("recv 2 -3 0.25 -3 4"));
+    }
+
+    [Fact]
     public void CancelPacketTakesBackOnlyTheSendersNearestPingWithin5m()
     {
         var s = World.New();
