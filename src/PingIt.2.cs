@@ -1654,7 +1654,7 @@ namespace PingIt
 		private static CosmeticWorldObject[]? _cosmeticCache;
 		private static CosmeticWorldObject? FindClosestCosmetic(Vector3 pos, float maxSqDist, bool refill = false)
 		{
-			if (refill || _cosmeticCache == null || _cosmeticCache.Length == 0 || _cosmeticCache[0] == null)
+			if (refill || _cosmeticCache == null || (_cosmeticCache.Length > 0 && _cosmeticCache[0] == null))
 				_cosmeticCache = UnityEngine.Object.FindObjectsOfType<CosmeticWorldObject>();
 			CosmeticWorldObject? closest = null;
 			float closestSq = maxSqDist;

@@ -1370,9 +1370,9 @@ public class PingIt : BaseUnityPlugin
 
     static CosmeticWorldObject FindClosestCosmetic(Vector3 pos, float maxSqDist, bool refill = false)
     {
-        // The cache is refilled when it was never filled, is empty or its first entry has been
-        // destroyed, and once more when nothing in it matches, as cosmetics may spawn later.
-        if (refill || _cosmeticCache == null || _cosmeticCache.Length == 0 || _cosmeticCache[0] == null)
+        // The cache is refilled when it was never filled or its first entry has been destroyed,
+        // and when nothing in it matches, as it may be empty or cosmetics may spawn later.
+        if (refill || _cosmeticCache == null || (_cosmeticCache.Length > 0 && _cosmeticCache[0] == null))
             _cosmeticCache = UnityEngine.Object.FindObjectsOfType<CosmeticWorldObject>();
         CosmeticWorldObject best = null;
         float bestSq = maxSqDist;
