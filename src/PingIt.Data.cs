@@ -1,9 +1,3 @@
-using System.Runtime.CompilerServices;
-using Photon.Pun;
-using Photon.Realtime;
-using UnityEngine;
-using Random = UnityEngine.Random;
-
 namespace PingIt;
 
 /// <summary>

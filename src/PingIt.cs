@@ -1,23 +1,17 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Runtime;
-using System.Runtime.InteropServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ExitGames.Client.Photon;
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using REPOLib.Modules;
 using UnityEngine;
 using NetEvents = REPOLib.Modules.NetworkingEvents;
-using Random = UnityEngine.Random;
 
 #nullable disable
 namespace PingIt;

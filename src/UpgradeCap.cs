@@ -1,7 +1,5 @@
 using HarmonyLib;
 using System;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace PingIt;
 
