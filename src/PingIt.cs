@@ -17,7 +17,7 @@ using NetEvents = REPOLib.Modules.NetworkingEvents;
 namespace PingIt;
 
 
-[BepInPlugin("zalretix.pingit", "Ping It!", "1.3.0")]
+[BepInPlugin(PLUGIN_GUID, PLUGIN_NAME, PLUGIN_VERSION)]
 [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("nickklmao.repoconfig", BepInDependency.DependencyFlags.SoftDependency)
 ]
@@ -25,9 +25,8 @@ public class PingIt : BaseUnityPlugin
 {
 
     /// <summary>
-    /// These values travel as floats in slot 3 of every ping packet, and the enemy send hardcodes
-    /// 1f for Enemy, so reordering or inserting members breaks the meaning of packets between
-    /// clients.
+    /// These values travel as floats in slot 3 of every ping packet, so reordering or inserting
+    /// members breaks the meaning of packets between clients.
     /// </summary>
     internal enum PingWire : int
     {
@@ -1602,11 +1601,11 @@ public class PingIt : BaseUnityPlugin
         {
             var ownerParent = look.EnemyRb.GetComponentInParent<EnemyParent>();
             var viewH = ownerParent?.GetComponent<PhotonView>();
-            // Slot 3 is 1f, which is PingWire.Enemy. Slot 4 carries the enemy's PhotonView id as a
+            // Slot 3 is PingWire.Enemy. Slot 4 carries the enemy's PhotonView id as a
             // float, or 0 when there is none, and the receiver casts it back with (int). A float
             // holds whole numbers exactly only up to 16,777,216.
             data = new float[] { look.Position.x, look.Position.y, look.Position.z,
-                1f, viewH != null ? viewH.ViewID : 0f };
+                (float)PingWire.Enemy, viewH != null ? viewH.ViewID : 0f };
         }
         else
         {
