@@ -318,11 +318,11 @@ public class PingIt : BaseUnityPlugin
             var main2 = PingLabel.Spawn(physGrab, "", duration, lookAngle: offset, above: true,  color: initial.Item2);
             var sub2  = PingLabel.Spawn(physGrab, "", duration, lookAngle: offset, above: false, color: initial.Item2);
             main2._live = () => {
-                var(t,c)=get();var s=t;
+                var(s,c)=get();
                 int nl = s.IndexOf('\n');
                 return ((nl > 0 ? s[..nl] : s) + tag, c);
             };sub2._live = () => {
-                var(t,c)=get();var s=t;
+                var(s,c)=get();
                 int nl = s.IndexOf('\n');
                 return (nl > 0 ? s[(nl + 1)..] : "", c);
             };
@@ -1568,7 +1568,7 @@ public class PingIt : BaseUnityPlugin
                 // The local cancel search looks only at location anchors within 1.5 m of the hit.
                 var mine = cfgCancelPings.Value
                     ? CancelNear(PhotonNetwork.LocalPlayer.ActorNumber, hit.point, 1.5f, locationOnly: true)
-                    : (Vector3?)null;
+                    : null;
                 if (mine != null)
                 {
                     DebugLog($"cancelled location ping at {mine.Value}");
