@@ -1092,7 +1092,7 @@ public class PingIt : BaseUnityPlugin
 
                 bestV = v; bestVPhysGrab = pg; bestVCenter = c; // this is basically it.
             }
-        // dead head proxies are cached in PlayerDeathHeadPatch so we dont have to scan
+        // dead head proxies are cached in DeathHeadTracker so we dont have to scan
         foreach (var dh in _deathHeads)
         {
             if (dh == null) continue;
@@ -1295,9 +1295,9 @@ public class PingIt : BaseUnityPlugin
             var owner = col.GetComponentInParent<PhysGrabObject>(); // double checked hinge is part of phyGrap, keeps flow simpler
             if (owner != null)
             {
-                var smartOwner = owner.GetComponent<PhysGrabHinge>();
-                if (smartOwner != null && smartOwner.closed) { result = _pierceHits[i]; return true; }
-                if (smartOwner != null) passedHinge = true;
+                var ownerHinge = owner.GetComponent<PhysGrabHinge>();
+                if (ownerHinge != null && ownerHinge.closed) { result = _pierceHits[i]; return true; }
+                if (ownerHinge != null) passedHinge = true;
                 continue;
             }
             // Hinge parts without their own grabbable follow the same closed-stops, open-passes
@@ -1369,11 +1369,11 @@ public class PingIt : BaseUnityPlugin
             _cosmeticCache = UnityEngine.Object.FindObjectsOfType<CosmeticWorldObject>();
         CosmeticWorldObject best = null;
         float bestSq = maxSqDist;
-        foreach (var cam in _cosmeticCache)
+        foreach (var cos in _cosmeticCache)
         {
-            if (cam == null) continue;
-            float sq = (cam.transform.position - pos).sqrMagnitude;
-            if (sq < bestSq) { bestSq = sq; best = cam; }
+            if (cos == null) continue;
+            float sq = (cos.transform.position - pos).sqrMagnitude;
+            if (sq < bestSq) { bestSq = sq; best = cos; }
         }
         return best == null && !refill ? FindClosestCosmetic(pos, maxSqDist, true) : best;
     }
@@ -1600,12 +1600,12 @@ public class PingIt : BaseUnityPlugin
         if (look.Type == PingTarget.Enemy && look.EnemyRb != null)
         {
             var ownerParent = look.EnemyRb.GetComponentInParent<EnemyParent>();
-            var viewH = ownerParent?.GetComponent<PhotonView>();
+            var view = ownerParent?.GetComponent<PhotonView>();
             // Slot 3 is PingWire.Enemy. Slot 4 carries the enemy's PhotonView id as a
             // float, or 0 when there is none, and the receiver casts it back with (int). A float
             // holds whole numbers exactly only up to 16,777,216.
             data = new float[] { look.Position.x, look.Position.y, look.Position.z,
-                (float)PingWire.Enemy, viewH != null ? viewH.ViewID : 0f };
+                (float)PingWire.Enemy, view != null ? view.ViewID : 0f };
         }
         else
         {

@@ -101,20 +101,20 @@ internal class PingLabel : MonoBehaviour {
     /// </summary>
     private Vector2 GetBelowBracketPosition() {
         // Combined bounds of all renderers, anchored below the object's lowest point.
-        bool first = false;
+        bool any = false;
         Bounds bounds = new();
         for (int i = 0; i < _renderers.Length; i++) {
             if (_renderers[i] == null) {
                 continue;
             }
-            if (!first) {
+            if (!any) {
                 bounds = _renderers[i].bounds;
-                first = true;
+                any = true;
             } else {
                 bounds.Encapsulate(_renderers[i].bounds);
             }
         }
-        Vector3 anchor = first
+        Vector3 anchor = any
             ? new Vector3(bounds.center.x, bounds.min.y, bounds.center.z)
             : PingIt.GetCenter(_target);
         Vector3 screen = SemiFunc.UIWorldToCanvasPosition(anchor);
@@ -127,20 +127,20 @@ internal class PingLabel : MonoBehaviour {
     /// </summary>
     private Vector2 GetAboveBracketPosition() {
         // Combined bounds of all renderers, anchored above the object's highest point.
-        bool first = false;
+        bool any = false;
         Bounds bounds = new();
         for (int i = 0; i < _renderers.Length; i++) {
             if (_renderers[i] == null) {
                 continue;
             }
-            if (!first) {
+            if (!any) {
                 bounds = _renderers[i].bounds;
-                first = true;
+                any = true;
             } else {
                 bounds.Encapsulate(_renderers[i].bounds);
             }
         }
-        Vector3 anchor = first
+        Vector3 anchor = any
             ? new Vector3(bounds.center.x, bounds.max.y, bounds.center.z)
             : PingIt.GetCenter(_target);
         Vector3 screen = SemiFunc.UIWorldToCanvasPosition(anchor);

@@ -22,7 +22,7 @@ internal static class UpgradeCap {
         }
         // With shared upgrades one purchase serves everyone, so the cap is 1; otherwise one per
         // listed player, falling back to 1 when there is no player list.
-        int unlimited = PingIt.HasSharedUpgradesPlus()
+        int cap = PingIt.HasSharedUpgradesPlus()
             ? 1
             : GameDirector.instance?.PlayerList?.Count ?? 1;
         foreach ((string id, Func<bool> enabled) in _ours) {
@@ -34,7 +34,7 @@ internal static class UpgradeCap {
             item.maxPurchase = true;
             // A cap of zero keeps a disabled upgrade out of the shop while the item itself stays
             // registered.
-            item.maxPurchaseAmount = enabled() ? unlimited : 0;
+            item.maxPurchaseAmount = enabled() ? cap : 0;
         }
     }
 }
